@@ -1,0 +1,9 @@
+namespace RCCEntity
+{
+    /// <summary>
+    /// Description of OutOfServiceEvent.
+    /// </summary>
+    public class OutOfServiceEvent : EventBase
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace RCCEntity
+{
+    /// <summary>
+    /// Description of ResponseBase.
+    /// </summary>
+    public class ResponseBase : EntityBase
+    {
+    }
+}
