@@ -937,7 +937,7 @@ namespace TAPIManager
                         return;
                     }
 
-                    if (!ConnectList.ContainsKey(ID))
+                    if (!ConnectList.ContainsKey(spt[0]))
                     {
                         Add_ConnectList(spt[0].ToString(), spt[1].ToString());
                     }
