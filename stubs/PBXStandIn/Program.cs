@@ -13,13 +13,13 @@ using TAPIManager;
 
 namespace PBXStandIn
 {
-    public static class Program
+    static class Program
     {
         private static readonly Dictionary<string, string> Forwarding = new Dictionary<string, string>();
         private static readonly Dictionary<string, bool> DoNotDisturb = new Dictionary<string, bool>();
 
         // PBXStandIn.exe <address> <port>
-        public static void Main(string[] args)
+        static void Main(string[] args)
         {
             TcpListener listener = new TcpListener(IPAddress.Parse(args[0]), int.Parse(args[1]));
             listener.Start();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -29,6 +30,11 @@ namespace RCCGateway.Tests
         {
             OnStart(new string[0]);
         }
+
+        public void StopService()
+        {
+            OnStop();
+        }
     }
 
     // One gateway for the whole run, with the PBX stand-in and a monitoring client, as the README starts them.
@@ -38,13 +44,20 @@ namespace RCCGateway.Tests
         public readonly StringBuilder Monitored = new StringBuilder();
         public readonly TcpClient Monitor;
         public readonly TestService Service;
+        private readonly Process _pbx;
 
         public GatewayFixture()
         {
+            // The log folder is relative: it goes beside the test assembly, out of the project's sources.
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            if (Directory.Exists(LogFolder))
+            {
+                Directory.Delete(LogFolder, true);
+            }
             Directory.CreateDirectory(LogFolder);
             Touch("expired.txt", DateTime.Now.AddDays(-3).AddMinutes(-1));
             Touch("recent.txt", DateTime.Now.AddDays(-2));
-            new Thread(() => PBXStandIn.Program.Main(new string[] { "127.0.0.1", Setting("PBXPort") })) { IsBackground = true }.Start();
+            _pbx = Process.Start(new ProcessStartInfo("mono", "PBXStandIn.exe 127.0.0.1 " + Setting("PBXPort")) { UseShellExecute = false });
             Service = new TestService();
             Monitor = new TcpClient("127.0.0.1", int.Parse(Setting("MonitoringPort")));
             new Thread(() => Read(Monitor, Monitored)) { IsBackground = true }.Start();
@@ -111,6 +124,14 @@ namespace RCCGateway.Tests
             File.SetLastWriteTime(path, lastWrite);
         }
 
+        public static string ReadShared(string path)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
         public static TapiLine Line(string device)
         {
             return Manager.Devices.Items[device].Line;
@@ -168,9 +189,12 @@ namespace RCCGateway.Tests
             Manager.Client_Message(device + "\u0003test", json);
         }
 
+        // The service stops before the PBX goes, so that nothing is logged once the run has ended.
         public void Dispose()
         {
-            Monitor.Close();
+            Service.StopService();
+            _pbx.Kill();
+            Thread.Sleep(500);
         }
     }
 
@@ -197,7 +221,12 @@ namespace RCCGateway.Tests
 
         public void Send(string device, string message)
         {
-            Hub.Invoke("Send", device + "\u0003" + Connection.ConnectionId, message).Wait();
+            SendAs(device + "\u0003" + Connection.ConnectionId, message);
+        }
+
+        public void SendAs(string name, string message)
+        {
+            Hub.Invoke("Send", name, message).Wait();
         }
 
         public string[] WaitFor(Func<string, string, bool> match, string what)
@@ -214,35 +243,29 @@ namespace RCCGateway.Tests
             return found;
         }
 
-        // The next event of that entity whose fields hold every value given (field, value, ...).
+        // The first event of that entity whose fields hold the values given (field, value, ...).
         public JObject WaitForEvent(string name, params string[] fieldValues)
         {
-            JObject found = null;
-            WaitFor((id, data) =>
+            string[] found = WaitFor((id, data) =>
             {
-                if (!data.StartsWith("{"))
-                {
-                    return false;
-                }
-                JObject json = JObject.Parse(data);
-                for (int i = 0; i < fieldValues.Length; i += 2)
+                JObject json = data.StartsWith("{") ? JObject.Parse(data) : null;
+                for (int i = 0; json != null && i < fieldValues.Length; i += 2)
                 {
                     if ((string)json[fieldValues[i]] != fieldValues[i + 1])
                     {
                         return false;
                     }
                 }
-                found = json;
-                return (string)json["Name"] == "RCCEntity." + name;
+                return json != null && (string)json["Name"] == "RCCEntity." + name;
             }, name + " " + string.Join(",", fieldValues));
-            return found;
+            return JObject.Parse(found[1]);
         }
 
-        public bool Received(string data)
+        public int Count(Func<string, string, bool> match)
         {
             lock (_messages)
             {
-                return _messages.Any(m => m[1] == data);
+                return _messages.Count(m => match(m[0], m[1]));
             }
         }
 
