@@ -41,6 +41,12 @@ namespace RCCGateway.Tests
             WaitUntil(() => CallAt(caller, CallState.Connected) != null, "the call is answered");
         }
 
+        private static void Hold(string device)
+        {
+            Command(device, Json("HoldCall", "DeviceID", device));
+            WaitUntil(() => CallAt(device, CallState.OnHold) != null, "the call is held");
+        }
+
         [Fact]
         public void CallEvents_ReachTheRegisteredClients()
         {
@@ -111,13 +117,11 @@ namespace RCCGateway.Tests
         public void HoldRetrieveAndReconnect()
         {
             Connect("100", "101");
-            Command("100", Json("HoldCall", "DeviceID", "100"));
-            WaitUntil(() => CallAt("100", CallState.OnHold) != null, "the call is held");
+            Hold("100");
             Command("100", Json("RetrieveCall", "DeviceID", "100"));
             WaitUntil(() => CallAt("100", CallState.Connected) != null, "the call is retrieved");
 
-            Command("100", Json("HoldCall", "DeviceID", "100"));
-            WaitUntil(() => CallAt("100", CallState.OnHold) != null, "the call is held again");
+            Hold("100");
             Command("100", Json("ReconnectCall", "ActiveDeviceID", "100"));
             WaitUntil(() => CallAt("100", CallState.Connected) != null, "reconnect takes the held call back");
             Command("100", Json("ReconnectCall", "ActiveDeviceID", "100"));
@@ -128,8 +132,7 @@ namespace RCCGateway.Tests
         public void RetrieveCall_WithASecondCall_TakesBackTheHeldCallItNames()
         {
             Connect("100", "101");
-            Command("100", Json("HoldCall", "DeviceID", "100"));
-            WaitUntil(() => CallAt("100", CallState.OnHold) != null, "the call is held");
+            Hold("100");
             Command("100", MakeCall("100", "102"));
             Command("100", Json("RetrieveCall", "DeviceID", "100", "CallID", "101"));
             WaitUntil(() => CallAt("100", CallState.Connected) != null, "the held call is retrieved");
