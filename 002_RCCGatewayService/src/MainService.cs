@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading.Tasks;
@@ -107,8 +108,9 @@ namespace RCCGatewayService
             catch(Exception ex)
             {
                 MainService.WriteFile("MonitorSocketException", "MonitorSocketException", ex.Message);
-                // After a failed send, a fresh Accept waits for a new monitoring client, and that
-                // client replaces the old one.
+                // After a failed send, the old client is closed and a fresh Accept waits for a new
+                // monitoring client, which replaces it.
+                this._client.Close();
                 Task.Run(() => {
                     this._client = _sappSocketServer.Accept();
                 });
@@ -139,6 +141,8 @@ namespace RCCGatewayService
 
             client.Send(writeBuffer, 0, writeBuffer.Length, SocketFlags.None);
         }
+        // One event at a time: appends from two threads at once would write over each other's line.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void WriteFile(string state, string name, string content)
         {
 

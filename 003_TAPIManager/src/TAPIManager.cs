@@ -103,8 +103,14 @@ namespace TAPIManager
 
         public void Thread_tapiInitialize()
         {
-             
-            tapi.Initialize();
+            try
+            {
+                tapi.Initialize();
+            }
+            catch (Exception ex)
+            {
+                WriteLog(LogType.Fault, "PBX  Initialize Failed", ex.ToString());
+            }
             Check_Threadend = true;
           
         }
@@ -155,6 +161,10 @@ namespace TAPIManager
             tapi.Shutdown();
 
             m_work = false;
+            if (SignalR != null)
+                SignalR.Dispose();
+            if (PBXSocket != null)
+                PBXSocket.Close();
         }
 
 
@@ -739,10 +749,13 @@ namespace TAPIManager
                 Array.Copy(BitConverter.GetBytes(retryInterval), 0, inOptionValues, size * 2, size);
                 PBXSocket.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);
 
-                PBXSocket.BeginConnect(remoteEP, new AsyncCallback(extraSocketCallback), PBXSocket);
+                IAsyncResult connecting = PBXSocket.BeginConnect(remoteEP, new AsyncCallback(extraSocketCallback), PBXSocket);
+                if (m_isReconnecting)
+                    connecting.AsyncWaitHandle.WaitOne();
             }
-            catch
+            catch (Exception ex)
             {
+                WriteLog(LogType.Error, ex.Message, ex.StackTrace);
             }
 
 
@@ -766,6 +779,7 @@ namespace TAPIManager
                 {
 
                     this.m_isConnectedToPbxByExtra = false;
+                    client.Close();
 
                     Thread.Sleep(1000);
 
@@ -801,7 +815,8 @@ namespace TAPIManager
                 try
                 {
                     byte[] inData = new byte[1024];
-                    PBXSocket.Receive(inData, 0, inData.Length, SocketFlags.None);
+                    if (PBXSocket.Receive(inData, 0, inData.Length, SocketFlags.None) == 0)
+                        throw new SocketException((int)SocketError.ConnectionReset);
                     
                     int dataLength = byteArrayDefrag(inData);
                     string s = System.Text.Encoding.ASCII.GetString(inData, 0, dataLength + 1);
@@ -816,7 +831,8 @@ namespace TAPIManager
                         errorMsg += ex.InnerException.Message + ex.InnerException.StackTrace;
                     }
 
-                    this.ReconnectExtraSocket();
+                    if (m_work)
+                        this.ReconnectExtraSocket();
                     break;
                 }
 
@@ -854,7 +870,7 @@ namespace TAPIManager
                     isForward = sParts[1] == "FWD_SET(1)" ? true : false;
                 }
 
-                this.SendForwardEvent(deviceId, destNumber);
+                this.SendForwardEvent(deviceId, isForward ? destNumber : string.Empty);
             }            
 
             if (dec.Contains("DND_SET"))
@@ -1390,6 +1406,7 @@ namespace TAPIManager
                                 }, null);
                                 break;
                             }
+                            isSuccess = false;
                         }
                     }
 

@@ -1,8 +1,9 @@
 // Stand-in for the PBX's "extra socket", a device this machine lacks: it listens on the address and
 // port it is given (PBXIP and PBXPort of the gateway's App.config), reads one request a receive in the
 // gateway's encoding (CryptoManager's AES hex) and answers it the same way. It keeps each device's
-// forwarding and do-not-disturb state. It stands in for a licence server too, so it refuses every
-// licence request: nothing makes it accept one. Each request and answer is written to standard output.
+// forwarding (on or off, with its destination) and do-not-disturb state. It stands in for a licence
+// server too, so it refuses every licence request: nothing makes it accept one. Each request and
+// answer is written to standard output.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -71,14 +72,13 @@ namespace PBXStandIn
             {
                 if (parts[1].StartsWith("FWD_"))
                 {
+                    // The destination is kept while forwarding is off, and the answer carries it.
                     if (parts[1].StartsWith("FWD_SET"))
                     {
-                        Forwarding[device] = parts[1] == "FWD_SET(1)" && parts.Length == 3 ? parts[2] : string.Empty;
+                        Forwarding[device] = parts.Length == 3 ? parts[1] + ":" + parts[2] : parts[1];
                     }
-                    string number;
-                    return Forwarding.TryGetValue(device, out number) && number != string.Empty
-                        ? device + ":FWD_SET(1):" + number
-                        : device + ":FWD_SET(0)";
+                    string state;
+                    return device + ":" + (Forwarding.TryGetValue(device, out state) ? state : "FWD_SET(0)");
                 }
                 if (parts[1].StartsWith("DND_"))
                 {

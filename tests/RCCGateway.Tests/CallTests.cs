@@ -129,7 +129,7 @@ namespace RCCGateway.Tests
         }
 
         [Fact]
-        public void RetrieveCall_WithASecondCall_TakesBackTheHeldCallItNames()
+        public void RetrieveCall_WithASecondCall_TakesBackTheHeldCallItNames_OrWithoutAnIdTheHeldOne()
         {
             Connect("100", "101");
             Hold("100");
@@ -137,6 +137,10 @@ namespace RCCGateway.Tests
             Command("100", Json("RetrieveCall", "DeviceID", "100", "CallID", "101"));
             WaitUntil(() => CallAt("100", CallState.Connected) != null, "the held call is retrieved");
             Assert.Equal("101", CallAt("100", CallState.Connected).ConnectedId);
+
+            Hold("100");
+            Command("100", Json("RetrieveCall", "DeviceID", "100"));
+            WaitUntil(() => CallAt("100", CallState.Connected) != null, "the held call is retrieved without a CallID");
         }
 
         [Fact]

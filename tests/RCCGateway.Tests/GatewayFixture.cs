@@ -44,7 +44,7 @@ namespace RCCGateway.Tests
         public readonly StringBuilder Monitored = new StringBuilder();
         public readonly TcpClient Monitor;
         public readonly TestService Service;
-        private readonly Process _pbx;
+        private Process _pbx;
 
         public GatewayFixture()
         {
@@ -57,12 +57,34 @@ namespace RCCGateway.Tests
             Directory.CreateDirectory(LogFolder);
             Touch("expired.txt", DateTime.Now.AddDays(-3).AddMinutes(-1));
             Touch("recent.txt", DateTime.Now.AddDays(-2));
-            _pbx = Process.Start(new ProcessStartInfo("mono", "PBXStandIn.exe 127.0.0.1 " + Setting("PBXPort")) { UseShellExecute = false });
+            StartPbx();
             Service = new TestService();
             Monitor = new TcpClient("127.0.0.1", int.Parse(Setting("MonitoringPort")));
             new Thread(() => Read(Monitor, Monitored)) { IsBackground = true }.Start();
             Service.Start();
             WaitUntil(() => Text(Monitored).Contains("Server started at") && Text(Monitored).Contains("Extra socket connected."), "the gateway started");
+        }
+
+        // The PBX stand-in, started once it listens.
+        public void StartPbx()
+        {
+            Process pbx = Process.Start(new ProcessStartInfo("mono", "PBXStandIn.exe 127.0.0.1 " + Setting("PBXPort")) { UseShellExecute = false, RedirectStandardOutput = true });
+            pbx.StandardOutput.ReadLine();
+            new Thread(() => pbx.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            _pbx = pbx;
+        }
+
+        // The PBX goes away and closes the gateway's extra socket.
+        public void StopPbx()
+        {
+            _pbx.Kill();
+            _pbx.WaitForExit();
+        }
+
+        // How often the log files hold that text.
+        public static int Logged(string text)
+        {
+            return Directory.GetFiles(LogFolder, "log.*.txt").Sum(f => ReadShared(f).Split(new[] { text }, StringSplitOptions.None).Length - 1);
         }
 
         public static TAPIManager.TAPIManager Manager

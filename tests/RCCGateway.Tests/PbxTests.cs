@@ -7,8 +7,11 @@ namespace RCCGateway.Tests
     [Collection("Gateway")]
     public class PbxTests
     {
+        private readonly GatewayFixture _gateway;
+
         public PbxTests(GatewayFixture gateway)
         {
+            _gateway = gateway;
         }
 
         [Fact]
@@ -60,6 +63,28 @@ namespace RCCGateway.Tests
                 GatewayFixture.WaitUntil(() => client.Count((id, data) => data.Contains("\"DoNotDisturbOn\":\"true\"")) == 2, "GetDoNotDisturb answered");
                 client.Send("104", CallTests.Json("SetDoNotDisturb", "DeviceID", "104", "DoNotDisturbOn", "false"));
                 client.WaitForEvent("DoNotDisturbEvent", "DeviceID", "104", "DoNotDisturbOn", "false");
+            }
+        }
+
+        [Fact]
+        public void PbxClosingTheExtraSocket_IsReconnected_AndACommandRightAfterItsReturnGoesThrough()
+        {
+            using (Client client = new Client())
+            {
+                client.Send("104", "Client_REG");
+                int connected = GatewayFixture.Logged("|Extra socket connected.|");
+                _gateway.StopPbx();
+                _gateway.StartPbx();
+                GatewayFixture.WaitUntil(() => GatewayFixture.Logged("|Extra socket connected.|") > connected, "the extra socket is connected again");
+                client.Send("104", CallTests.Json("SetDoNotDisturb", "DeviceID", "104", "DoNotDisturbOn", "true"));
+                client.WaitForEvent("DoNotDisturbEvent", "DeviceID", "104", "DoNotDisturbOn", "true");
+
+                _gateway.StopPbx();
+                int tries = GatewayFixture.Logged("|Extra socket try to reconnect.|");
+                GatewayFixture.WaitUntil(() => GatewayFixture.Logged("|Extra socket try to reconnect.|") > tries, "a reconnect fails");
+                _gateway.StartPbx();
+                client.Send("104", CallTests.Json("SetForwarding", "Device", "104", "ActivateForward", "true", "ForwardDN", "300"));
+                client.WaitForEvent("ForwardingEvent", "DeviceID", "104", "ForwardStatus", "true", "ForwardTo", "300");
             }
         }
     }

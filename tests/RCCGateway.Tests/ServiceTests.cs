@@ -56,6 +56,17 @@ namespace RCCGateway.Tests
             Assert.Matches(@"log\.\d{11,12}\.txt$", startLog);
             Assert.False(File.Exists(Path.Combine(GatewayFixture.LogFolder, "expired.txt")));
             Assert.True(File.Exists(Path.Combine(GatewayFixture.LogFolder, "recent.txt")));
+
+            System.Threading.Thread[] writers = Enumerable.Range(0, 4).Select(t => new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 50; i++)
+                {
+                    GatewayFixture.Manager.LoggerMethod("Information", "AtOnce", t + "-" + i);
+                }
+            })).ToArray();
+            Array.ForEach(writers, w => w.Start());
+            Array.ForEach(writers, w => w.Join());
+            Assert.Equal(200, GatewayFixture.Logged("|Information|AtOnce|"));
         }
 
         [Fact]
