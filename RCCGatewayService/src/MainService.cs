@@ -131,14 +131,6 @@ namespace RCCGatewayService
         private void SendMessage(Socket client, string message)
         {
             byte[] writeBuffer = Encoding.ASCII.GetBytes(message);
-            using (var s = new MemoryStream(writeBuffer, true))
-            {
-                using (BinaryWriter writer = new BinaryWriter(s))
-                {
-                    writer.Write(writeBuffer);
-                }
-            }
-
             client.Send(writeBuffer, 0, writeBuffer.Length, SocketFlags.None);
         }
         // One event at a time: appends from two threads at once would write over each other's line.

@@ -35,7 +35,7 @@ namespace TAPIManager
         }
         public override Task OnConnected()
         {
-            GlobalHost.ConnectionManager.GetHubContext<MyHub>().Clients.Clients(new List<string> { this.Context.ConnectionId.ToString() }).addMessage("OnConnected", this.Context.ConnectionId.ToString());
+            GlobalHost.ConnectionManager.GetHubContext<MyHub>().Clients.Clients(new List<string> { this.Context.ConnectionId }).addMessage("OnConnected", this.Context.ConnectionId);
             return base.OnConnected();
         }
         public override Task OnDisconnected()

@@ -170,7 +170,7 @@ namespace TAPIManager
 
         private void StartServer()
         {
-            ServerURI = "http://" + GatewayIP.ToString() + ":" + GatewayPort.ToString();
+            ServerURI = "http://" + GatewayIP + ":" + GatewayPort.ToString();
 
             try
             {
@@ -194,7 +194,7 @@ namespace TAPIManager
         {
             JObject json = (JObject)JsonConvert.DeserializeObject(message);
 
-            string cmdName = ((string)json.Property("Name").Value).ToString();
+            string cmdName = (string)json.Property("Name").Value;
             switch (cmdName)
             {
                 case "RCCEntity.MakeCall":
@@ -261,7 +261,6 @@ namespace TAPIManager
                     });
                     break;
                 default:
-                    string m = json.ToString();
                     break;
             }
 
@@ -282,7 +281,7 @@ namespace TAPIManager
         private void tapi_CallInfoChanged(object sender, CallInfoChangeEventArgs pEvent)
         {
             DeviceInfo info = FindDevice(pEvent.Call.Address.Address);
-            string msg = "";
+            string msg;
             try
             {
                 bool success = false;
@@ -365,7 +364,7 @@ namespace TAPIManager
         private void tapi_CallStateChanged(object sender, CallStateEventArgs pEvent)
         {
             DeviceInfo info = FindDevice(pEvent.Call.Address.Address);
-            string msg = "";
+            string msg;
             try
             {
                 string sendid = string.Empty;
@@ -427,7 +426,7 @@ namespace TAPIManager
                 SendCallStateEvent(pEvent.Call);
                 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 WriteError("CallState", pEvent.CallState.ToString());
             }
@@ -535,7 +534,7 @@ namespace TAPIManager
                 if (PBXSocket == null || !PBXSocket.Connected)
                     ReconnectExtraSocket();
 
-                string s = string.Empty;
+                string s;
                 string sFormat = "{0}:FWD_SET({1}):{2}";
                 if (setForward)
                 {
@@ -566,9 +565,8 @@ namespace TAPIManager
                 if (PBXSocket == null || !PBXSocket.Connected)
                     ReconnectExtraSocket();
 
-                string s = string.Empty;
                 string sFormat = "{0}:FWD_INFO";
-                s = string.Format(sFormat, deviceId);
+                string s = string.Format(sFormat, deviceId);
 
                 string enc = CryptoManager.Encrypt(s);
 
@@ -590,7 +588,7 @@ namespace TAPIManager
                 if (PBXSocket == null || !PBXSocket.Connected)
                     ReconnectExtraSocket();
 
-                string s = string.Empty;
+                string s;
                 string sFormat = "{0}:DND_SET({1})";
                 if (setForward)
                 {
@@ -620,9 +618,8 @@ namespace TAPIManager
                 if (PBXSocket == null || !PBXSocket.Connected)
                     ReconnectExtraSocket();
 
-                string s = string.Empty;
                 string sFormat = "{0}:DND_INFO";
-                s = string.Format(sFormat, deviceId);
+                string s = string.Format(sFormat, deviceId);
                 string enc = CryptoManager.Encrypt(s);
 
                 Byte[] message = Encoding.ASCII.GetBytes(enc);
@@ -823,14 +820,8 @@ namespace TAPIManager
 
                     this.ProcessExtraSocketResponseMessage(s);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string errorMsg = ex.Message + ex.StackTrace;
-                    if (ex.InnerException != null)
-                    {
-                        errorMsg += ex.InnerException.Message + ex.InnerException.StackTrace;
-                    }
-
                     if (m_work)
                         this.ReconnectExtraSocket();
                     break;
@@ -931,39 +922,34 @@ namespace TAPIManager
         public void Client_Message(string ID, string Message)
         {
 
-            string[] spt = new string[0];
-            spt = ID.Split('\x03');
+            string[] spt = ID.Split('\x03');
 
             if (spt.Length == 2)
             {
 
                 if (Message == "Client_REG_Time")
                 {                    
-                    Add_ConnectList(spt[0].ToString(), spt[1].ToString());
+                    Add_ConnectList(spt[0], spt[1]);
                 }
                 else if (Message == "Client_REG")
                 {
-                    Add_ConnectList(spt[0].ToString(), spt[1].ToString());
+                    Add_ConnectList(spt[0], spt[1]);
                 }
                 else
                 {
                     if (Message == "Re_start")
                     {
-                        GlobalHost.ConnectionManager.GetHubContext<MyHub>().Clients.Clients(new List<string>() { spt[1].ToString() }).addMessage("OnConnected", spt[1].ToString());
+                        GlobalHost.ConnectionManager.GetHubContext<MyHub>().Clients.Clients(new List<string>() { spt[1] }).addMessage("OnConnected", spt[1]);
                         return;
                     }
 
                     if (!ConnectList.ContainsKey(spt[0]))
                     {
-                        Add_ConnectList(spt[0].ToString(), spt[1].ToString());
+                        Add_ConnectList(spt[0], spt[1]);
                     }
 
                     Get_ClientMessage(ID, Message);
                 }
-            }
-            else
-            {
-                
             }
         }
         private void Add_ConnectList(string ID, string Key)
@@ -985,7 +971,7 @@ namespace TAPIManager
 
                         try
                         {
-                            GlobalHost.ConnectionManager.GetHubContext<MyHub>().Clients.Clients(new List<string>() { val.ToString() }).addMessage("No DeviceRegister" , val.ToString());
+                            GlobalHost.ConnectionManager.GetHubContext<MyHub>().Clients.Clients(new List<string>() { val }).addMessage("No DeviceRegister" , val);
                         }
                         catch { }
                     }
@@ -1068,12 +1054,11 @@ namespace TAPIManager
                 if (info == null)
                 {
                     WriteLog(LogType.Error, "No DeviceRegister", "Register Info is null");
-                    string[] sw_rtrn = new string[0];
-                    sw_rtrn = ID.Split('\x03');
+                    string[] sw_rtrn = ID.Split('\x03');
                     if (sw_rtrn.Length >= 1)
                     {
-                        WriteLog(LogType.Information, "Send Message 'No DeviceRegister'  ", "Device ID = " + sw_rtrn[0].ToString());
-                        Send_Message(sw_rtrn[0].ToString(), "No DeviceRegister");
+                        WriteLog(LogType.Information, "Send Message 'No DeviceRegister'  ", "Device ID = " + sw_rtrn[0]);
+                        Send_Message(sw_rtrn[0], "No DeviceRegister");
                     }
                     
                     return;
@@ -1146,7 +1131,7 @@ namespace TAPIManager
                     TapiLine line = info.Line;
                     if (line != null)
                     {
-                        TapiCall call = line.Addresses[0].MakeCall(makeCall.CalledDirectoryNumber);
+                        line.Addresses[0].MakeCall(makeCall.CalledDirectoryNumber);
                     }
                 }
                 catch
@@ -1256,7 +1241,7 @@ namespace TAPIManager
             {
                 try 
                 {
-                    TapiCall call = info.Line.Addresses[0].Pickup(directPickup.PickUpDeviceID, null);
+                    info.Line.Addresses[0].Pickup(directPickup.PickUpDeviceID, null);
                 }
                 catch (Exception)
                 {
@@ -1597,7 +1582,7 @@ namespace TAPIManager
                                     {
                                         try
                                         {
-                                            if ((!AdjustCallPrivilege(c)))
+                                            if (!AdjustCallPrivilege(c))
                                                 continue;
 
                                             c.Unhold();
@@ -1662,8 +1647,7 @@ namespace TAPIManager
             var temp = Devices.Items.First(d => d.Key == deviceId);
             if (temp.Value != null)
             {
-                var info = temp.Value;
-                SendEvent(info.DeviceID, entity);
+                SendEvent(temp.Value.DeviceID, entity);
             }
         }
 
@@ -1687,8 +1671,7 @@ namespace TAPIManager
             {
                 try
                 {
-                    Connect_User_State User = new Connect_User_State();
-                    User = ((Connect_User_State)ConnectList[ID]);
+                    Connect_User_State User = (Connect_User_State)ConnectList[ID];
                     GlobalHost.ConnectionManager.GetHubContext<MyHub>().Clients.Clients(new List<string>() { User.ConnectKey }).addMessage(ID, Message);
                     return true;
                 }
