@@ -17,7 +17,7 @@ namespace RCCGatewayService
         private TAPIManager.PBXManager pbx;
 
         private Socket _client;
-        private Socket _sappSocketServer;
+        private Socket _monitoringServer;
 
         private String serviceIP = "127.0.0.1";
 
@@ -53,17 +53,17 @@ namespace RCCGatewayService
             IPAddress ipAddress = IPAddress.Parse(serviceIP);
             IPEndPoint localEP = new IPEndPoint(ipAddress, servicePort);
 
-            _sappSocketServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            _monitoringServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-            _sappSocketServer.Bind(localEP);
-            _sappSocketServer.Listen(50);
+            _monitoringServer.Bind(localEP);
+            _monitoringServer.Listen(50);
 
             Task.Run(() => {
                 try
                 {
                     // Only one monitoring client is accepted here, and any failure leaves _client
                     // null.
-                    this._client = _sappSocketServer.Accept();
+                    this._client = _monitoringServer.Accept();
                 }
                 catch(Exception)
                 {
@@ -88,7 +88,7 @@ namespace RCCGatewayService
             pbx.StopManager();
             try
             {
-                this._sappSocketServer.Close();
+                this._monitoringServer.Close();
             }
             catch (Exception)
             {
@@ -112,7 +112,7 @@ namespace RCCGatewayService
                 // monitoring client, which replaces it.
                 this._client.Close();
                 Task.Run(() => {
-                    this._client = _sappSocketServer.Accept();
+                    this._client = _monitoringServer.Accept();
                 });
             }
         }

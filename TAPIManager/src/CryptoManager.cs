@@ -37,14 +37,14 @@ namespace TAPIManager
 
         public static string Decrypt(string hexString)
         {
-            byte[] decryptedMessge = Enumerable.Range(0, hexString.Length)
+            byte[] encryptedMessage = Enumerable.Range(0, hexString.Length)
                                     .Where(x => x % 2 == 0)
                                     .Select(x => Convert.ToByte(hexString.Substring(x, 2), 16))
                                     .ToArray();
-            return Decrypt(decryptedMessge);
+            return Decrypt(encryptedMessage);
         }
 
-        public static string Decrypt(byte[] decryptedMessge)
+        public static string Decrypt(byte[] encryptedMessage)
         {
             var cipher = new AesCryptoServiceProvider();
             cipher.BlockSize = 128;
@@ -56,7 +56,7 @@ namespace TAPIManager
 
             using (var decryptor = cipher.CreateDecryptor())
             {
-                var originBytes = decryptor.TransformFinalBlock(decryptedMessge, 0, decryptedMessge.Length);
+                var originBytes = decryptor.TransformFinalBlock(encryptedMessage, 0, encryptedMessage.Length);
                 var idx = byteArrayDefrag(originBytes);
                 return Encoding.ASCII.GetString(originBytes, 0, idx + 1);
             }

@@ -122,9 +122,9 @@ namespace TAPIManager
             tapi = new TapiManager("SolviZo RCC Gateway", TapiVersion.V21);
             Check_Threadend = false;
             
-            Thread call_treadTapiInitialize = new Thread(new ThreadStart(Thread_tapiInitialize));
-            call_treadTapiInitialize.IsBackground = true;
-            call_treadTapiInitialize.Start();
+            Thread tapiInitializeThread = new Thread(new ThreadStart(Thread_tapiInitialize));
+            tapiInitializeThread.IsBackground = true;
+            tapiInitializeThread.Start();
             while (true)
             {
                 Thread.Sleep(100);
@@ -136,16 +136,16 @@ namespace TAPIManager
             }
 
             PhoneRegCount = 0;
-		    foreach (TapiLine ii in tapi.Lines)
+		    foreach (TapiLine line in tapi.Lines)
 		    {
-			    if (ii.Capabilities.ProviderInfo == "LDK Service Provider" && ((ii.Name.Contains("(IPKTU)")
-                    || ii.Name.Contains("(DKT)") || ii.Name.Contains("(SIP)") || ii.Name.ToUpper().Contains("(VIDEOPHONE)")
-                    || ii.Name.ToUpper().Contains("(VIDEO PHONE)") || ii.Name.Contains("(SLT)"))))
+			    if (line.Capabilities.ProviderInfo == "LDK Service Provider" && ((line.Name.Contains("(IPKTU)")
+                    || line.Name.Contains("(DKT)") || line.Name.Contains("(SIP)") || line.Name.ToUpper().Contains("(VIDEOPHONE)")
+                    || line.Name.ToUpper().Contains("(VIDEO PHONE)") || line.Name.Contains("(SLT)"))))
 			    {
                     DeviceInfo info = new DeviceInfo();
-				    info.Line = ii;
-				    info.DeviceID = ii.Addresses[0].Address;
-				    this.Devices.Items.TryAdd(ii.Addresses[0].Address, info);
+				    info.Line = line;
+				    info.DeviceID = line.Addresses[0].Address;
+				    this.Devices.Items.TryAdd(line.Addresses[0].Address, info);
                     PhoneRegCount++;
 			    }
             }
@@ -580,7 +580,7 @@ namespace TAPIManager
             }
         }
 
-        private void SetDND(string deviceId, bool setForward)
+        private void SetDND(string deviceId, bool setDnd)
         {
             try
             {
@@ -590,7 +590,7 @@ namespace TAPIManager
 
                 string s;
                 string sFormat = "{0}:DND_SET({1})";
-                if (setForward)
+                if (setDnd)
                 {
                     s = string.Format(sFormat, deviceId, 1);
                 }
@@ -737,11 +737,11 @@ namespace TAPIManager
                     ProtocolType.Tcp);
 
                 int size = sizeof(uint);
-                uint dummy = 1;
+                uint keepAliveOn = 1;
                 uint keepAliveInterval = 10000; // Send a packet once every 10 seconds.
                 uint retryInterval = 1000; // If no response, resend every second.
                 byte[] inOptionValues = new byte[size * 3]; // 4 * 3 = 12
-                Array.Copy(BitConverter.GetBytes(dummy), 0, inOptionValues, 0, size);
+                Array.Copy(BitConverter.GetBytes(keepAliveOn), 0, inOptionValues, 0, size);
                 Array.Copy(BitConverter.GetBytes(keepAliveInterval), 0, inOptionValues, size, size);
                 Array.Copy(BitConverter.GetBytes(retryInterval), 0, inOptionValues, size * 2, size);
                 PBXSocket.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);
@@ -815,8 +815,8 @@ namespace TAPIManager
                     if (PBXSocket.Receive(inData, 0, inData.Length, SocketFlags.None) == 0)
                         throw new SocketException((int)SocketError.ConnectionReset);
                     
-                    int dataLength = byteArrayDefrag(inData);
-                    string s = System.Text.Encoding.ASCII.GetString(inData, 0, dataLength + 1);
+                    int lastIndex = byteArrayDefrag(inData);
+                    string s = System.Text.Encoding.ASCII.GetString(inData, 0, lastIndex + 1);
 
                     this.ProcessExtraSocketResponseMessage(s);
                 }
@@ -922,30 +922,30 @@ namespace TAPIManager
         public void Client_Message(string ID, string Message)
         {
 
-            string[] spt = ID.Split('\x03');
+            string[] idParts = ID.Split('\x03');
 
-            if (spt.Length == 2)
+            if (idParts.Length == 2)
             {
 
                 if (Message == "Client_REG_Time")
                 {                    
-                    Add_ConnectList(spt[0], spt[1]);
+                    Add_ConnectList(idParts[0], idParts[1]);
                 }
                 else if (Message == "Client_REG")
                 {
-                    Add_ConnectList(spt[0], spt[1]);
+                    Add_ConnectList(idParts[0], idParts[1]);
                 }
                 else
                 {
                     if (Message == "Re_start")
                     {
-                        GlobalHost.ConnectionManager.GetHubContext<MyHub>().Clients.Clients(new List<string>() { spt[1] }).addMessage("OnConnected", spt[1]);
+                        GlobalHost.ConnectionManager.GetHubContext<MyHub>().Clients.Clients(new List<string>() { idParts[1] }).addMessage("OnConnected", idParts[1]);
                         return;
                     }
 
-                    if (!ConnectList.ContainsKey(spt[0]))
+                    if (!ConnectList.ContainsKey(idParts[0]))
                     {
-                        Add_ConnectList(spt[0], spt[1]);
+                        Add_ConnectList(idParts[0], idParts[1]);
                     }
 
                     Get_ClientMessage(ID, Message);
@@ -1054,11 +1054,11 @@ namespace TAPIManager
                 if (info == null)
                 {
                     WriteLog(LogType.Error, "No DeviceRegister", "Register Info is null");
-                    string[] sw_rtrn = ID.Split('\x03');
-                    if (sw_rtrn.Length >= 1)
+                    string[] idParts = ID.Split('\x03');
+                    if (idParts.Length >= 1)
                     {
-                        WriteLog(LogType.Information, "Send Message 'No DeviceRegister'  ", "Device ID = " + sw_rtrn[0]);
-                        Send_Message(sw_rtrn[0], "No DeviceRegister");
+                        WriteLog(LogType.Information, "Send Message 'No DeviceRegister'  ", "Device ID = " + idParts[0]);
+                        Send_Message(idParts[0], "No DeviceRegister");
                     }
                     
                     return;
@@ -1609,20 +1609,20 @@ namespace TAPIManager
 
             if (info != null)
             {
-                var call1 = info.HoldCall;
-                var call2 = info.CallInfo;
-                if (call1 != null)
+                var heldCall = info.HoldCall;
+                var activeCall = info.CallInfo;
+                if (heldCall != null)
                 {
-                    if (!AdjustCallPrivilege(call1))
+                    if (!AdjustCallPrivilege(heldCall))
                         return;
 
-                    call1.CompleteTransfer(call2);
+                    heldCall.CompleteTransfer(activeCall);
                     Thread.Sleep(1000);
-                    if (call2.CallState == CallState.Connected)
+                    if (activeCall.CallState == CallState.Connected)
                     {
-                        call2.Drop();
+                        activeCall.Drop();
                         Thread.Sleep(1000);
-                        call1.Unhold();
+                        heldCall.Unhold();
                     }
                 }
             }
@@ -1644,10 +1644,10 @@ namespace TAPIManager
 
         private void SendMessageWithDeviceID(string deviceId, RCCEntity.EntityBase entity)
         {
-            var temp = Devices.Items.First(d => d.Key == deviceId);
-            if (temp.Value != null)
+            var device = Devices.Items.First(d => d.Key == deviceId);
+            if (device.Value != null)
             {
-                SendEvent(temp.Value.DeviceID, entity);
+                SendEvent(device.Value.DeviceID, entity);
             }
         }
 
