@@ -1657,7 +1657,7 @@ namespace TAPIManager
             {
             string data = JsonConvert.SerializeObject(obj);
                 Send_Message(ID, data);
-            WriteLog("Event", obj.ToString(), data);
+            WriteLog(LogType.Event, obj.ToString(), data);
             }
             catch
             {               
